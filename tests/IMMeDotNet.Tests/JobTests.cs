@@ -100,14 +100,13 @@ namespace IMMeDotNet.Tests
 			{
 				session.Type( "friends alice" );
 				session.Type( "say alice bob hi" );
-				while( Session.Next( session.AdaptorLines ) != "message bob from alice: hi" )
-				{
-				}
+				Session.Expect( session.AdaptorLines, "friends alice: bob" );
+				Session.Expect( session.AdaptorLines, "say alice bob: ok" );
+				Session.Expect( session.AdaptorLines, "message bob from alice: hi" );
 				session.Type( "end bob alice" );
 				Session.Expect( session.AdaptorLines, "end bob alice: ok" );
-				while( Session.Next( session.ProgramLines ) != "bob got from alice: hi" )
-				{
-				}
+				Session.Expect( session.ProgramLines, "alice wrote to bob: hi" );
+				Session.Expect( session.ProgramLines, "bob got from alice: hi" );
 				Session.Expect( session.ProgramLines, "bob ended the discussion with alice" );
 			}
 		}
