@@ -72,6 +72,10 @@ def command(master, line):
     elif verb == "end":
         friend = words[2]
         request(master, 8, 2, words, user_id + uint(last_text.get((user, friend), 0)) + uint(ids.get(friend, 0)))
+    elif verb == "raw":
+        with write_lock:
+            for b in bytes.fromhex(line.split(None, 1)[1]):
+                os.write(master, bytes([0, b]))
     else:
         print("unknown command " + verb, flush=True)
 
