@@ -353,6 +353,12 @@ namespace IMMeDotNet
 			{}
 			catch( IOException )
 			{}
+			catch( InvalidDataException )
+			{
+				//	Drop the damaged packet and the message that it was part of, and read on.
+				this.incomingMessage.Clear();
+				this.BeginRead();
+			}
 		}
 
 		private void PacketReceived( Packet packet )

@@ -31,6 +31,23 @@ namespace IMMeDotNet.Tests
 		}
 
 		[Fact]
+		public void DamagedPacketsAreDroppedAndReadingGoesOn()
+		{
+			using( Session session = new Session() )
+			{
+				//	A hello packet with a bad checksum.
+				session.Type( "raw fa fb 06 01 01 01 00 80 00" );
+				session.Type( "hello" );
+				Session.Expect( session.AdaptorLines, "host " + Dns.GetHostName() );
+				//	Part 1 of 2 whose part 2 is lost: the next packet is dropped with it.
+				session.Type( "raw fa fb 06 01 02 01 00 80 8a" );
+				session.Type( "hello" );
+				session.Type( "hello" );
+				Session.Expect( session.AdaptorLines, "host " + Dns.GetHostName() );
+			}
+		}
+
+		[Fact]
 		public void LogInGivesTheCrc32OfTheName()
 		{
 			using( Session session = new Session() )
