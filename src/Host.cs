@@ -414,7 +414,7 @@ namespace IMMeDotNet
 								Dictionary<uint, Contact> friends = null;
 								if( this.connectedContactContacts.TryGetValue( contactID, out friends ) )
 								{
-									friends.Add( friend.ID, friend );
+									friends[ friend.ID ] = friend;
 								}
 
 								OutgoingUsbMessage response = message.CreateResponse();

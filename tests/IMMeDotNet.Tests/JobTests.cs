@@ -80,6 +80,9 @@ namespace IMMeDotNet.Tests
 				session.Type( "add alice carol" );
 				Session.Expect( session.AdaptorLines, "add alice carol: " + Carol );
 				Session.Expect( session.ProgramLines, "alice added carol" );
+				session.Type( "add alice carol" );
+				Session.Expect( session.AdaptorLines, "add alice carol: " + Carol );
+				Session.Expect( session.ProgramLines, "alice added carol" );
 				session.Type( "remove alice carol" );
 				Session.Expect( session.AdaptorLines, "remove alice carol: " + Carol );
 				Session.Expect( session.ProgramLines, "alice removed carol" );
