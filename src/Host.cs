@@ -35,6 +35,7 @@ namespace IMMeDotNet
 		Dictionary<uint, Message> outbox = new Dictionary<uint, Message>();
 		Dictionary<uint, KeyValuePair<Contact, Contact>> messageToContactMap = new Dictionary<uint, KeyValuePair<Contact, Contact>>();
 		Random textIDGenerator = new Random( (int)( DateTime.Now.Ticks / 10000000 ) );
+		object writeLock = new object();
 
 		#endregion
 
@@ -139,8 +140,11 @@ namespace IMMeDotNet
 		private void Write( OutgoingUsbMessage message )
 		{
 			Packet[] packets = message.ToPackets();
-			foreach( Packet packet in packets )
-				this.Write( packet );
+			lock( this.writeLock )
+			{
+				foreach( Packet packet in packets )
+					this.Write( packet );
+			}
 		}
 
 		public Contact[] Contacts
@@ -631,27 +635,30 @@ namespace IMMeDotNet
 						Error error = (Error)message.ReadByte();
 
 						Message msg = null;
-						if( this.outbox.TryGetValue( textID, out msg ) )
+						lock( this.outbox )
 						{
-							//	Remove the outbox version of this message and generate a full
-							//	version
-							List<uint> extraneousKeys = new List<uint>();
-							foreach( KeyValuePair<uint, KeyValuePair<Contact, Contact>> kvp in this.messageToContactMap )
+							if( this.outbox.TryGetValue( textID, out msg ) )
 							{
-								if( kvp.Value.Key.ID == recipientID && kvp.Value.Value.ID == senderID )
+								//	Remove the outbox version of this message and generate a full
+								//	version
+								List<uint> extraneousKeys = new List<uint>();
+								foreach( KeyValuePair<uint, KeyValuePair<Contact, Contact>> kvp in this.messageToContactMap )
 								{
-									extraneousKeys.Add( kvp.Key );
+									if( kvp.Value.Key.ID == recipientID && kvp.Value.Value.ID == senderID )
+									{
+										extraneousKeys.Add( kvp.Key );
+									}
 								}
-							}
-							foreach( uint u in extraneousKeys )
-							{
-								this.messageToContactMap.Remove( u );
-							}
-							this.messageToContactMap.Add( textID, new KeyValuePair<Contact, Contact>( msg.Recipient, msg.Sender ) );
+								foreach( uint u in extraneousKeys )
+								{
+									this.messageToContactMap.Remove( u );
+								}
+								this.messageToContactMap.Add( textID, new KeyValuePair<Contact, Contact>( msg.Recipient, msg.Sender ) );
 
-							this.outbox.Remove( textID );
+								this.outbox.Remove( textID );
 
-							this.OnMessageSent( new MessageEventArgs( msg ) );
+								this.OnMessageSent( new MessageEventArgs( msg ) );
+							}
 						}
 					}
 					else if( message.ID1 == 1 && message.ID2 == 8 )
@@ -664,19 +671,22 @@ namespace IMMeDotNet
 
 						Contact contact;
 						KeyValuePair<Contact, Contact> s;
-						if( this.connectedContacts.TryGetValue( contactID, out contact ) && this.messageToContactMap.TryGetValue( textID, out s ) )
+						lock( this.outbox )
 						{
-							this.messageToContactMap.Remove( textID );
+							if( this.connectedContacts.TryGetValue( contactID, out contact ) && this.messageToContactMap.TryGetValue( textID, out s ) )
+							{
+								this.messageToContactMap.Remove( textID );
 
-							OutgoingUsbMessage response = message.CreateResponse();
-							response.Write( transID );
-							response.Write( (byte)1 );
-							response.Write( contactID );
-							response.Write( textID );
-							response.Write( (Error)0 );
-							this.Write( response );
+								OutgoingUsbMessage response = message.CreateResponse();
+								response.Write( transID );
+								response.Write( (byte)1 );
+								response.Write( contactID );
+								response.Write( textID );
+								response.Write( (Error)0 );
+								this.Write( response );
 
-							this.OnDiscussionEnded( new FriendEventArgs( contact, s.Value ) );
+								this.OnDiscussionEnded( new FriendEventArgs( contact, s.Value ) );
+							}
 						}
 					}
 					else
