@@ -34,7 +34,7 @@ namespace IMMeDotNet
 
 		Dictionary<uint, Message> outbox = new Dictionary<uint, Message>();
 		Dictionary<uint, KeyValuePair<Contact, Contact>> messageToContactMap = new Dictionary<uint, KeyValuePair<Contact, Contact>>();
-		Random textIDGenerator = new Random( (int)( DateTime.Now.Ticks / 10000000 ) );
+		Random textIDGenerator = new Random( (int)( DateTime.Now.Ticks / TimeSpan.TicksPerSecond ) );
 		object writeLock = new object();
 
 		#endregion
@@ -425,7 +425,7 @@ namespace IMMeDotNet
 								response.Write( transID );
 								response.Write( (byte)1 );
 								response.Write( contactID );
-								response.Write( (Error)0 );
+								response.Write( Error.OK );
 								response.Write( friend.ID );
 								this.Write( response );
 
@@ -452,7 +452,7 @@ namespace IMMeDotNet
 								response.Write( transID );
 								response.Write( (byte)1 );
 								response.Write( contactID );
-								response.Write( (Error)0 );
+								response.Write( Error.OK );
 								response.Write( friendID );
 								this.Write( response );
 
@@ -682,7 +682,7 @@ namespace IMMeDotNet
 								response.Write( (byte)1 );
 								response.Write( contactID );
 								response.Write( textID );
-								response.Write( (Error)0 );
+								response.Write( Error.OK );
 								this.Write( response );
 
 								this.OnDiscussionEnded( new FriendEventArgs( contact, s.Value ) );
