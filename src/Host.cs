@@ -235,7 +235,7 @@ namespace IMMeDotNet
 						{
 							//	This is the FileStream that we shall be reading from for the rest
 							//	of that device's life.
-							wirelessAdaptorStream = new FileStream( wirelessAdaptor, FileAccess.ReadWrite, (int)wirelessAdaptorCapabilities.InputReportByteLength, true );
+							wirelessAdaptorStream = new FileStream( wirelessAdaptor, FileAccess.ReadWrite, wirelessAdaptorCapabilities.InputReportByteLength, true );
 						}
 						else
 						{
@@ -290,7 +290,7 @@ namespace IMMeDotNet
 		private void BeginRead()
 		{
 			this.inputBuffer = new byte[ wirelessAdaptorCapabilities.InputReportByteLength ];
-			this.wirelessAdaptorStream.BeginRead( this.inputBuffer, 0, (int)this.wirelessAdaptorCapabilities.InputReportByteLength, this.ReadCompleted, this.inputBuffer );
+			this.wirelessAdaptorStream.BeginRead( this.inputBuffer, 0, this.wirelessAdaptorCapabilities.InputReportByteLength, this.ReadCompleted, this.inputBuffer );
 		}
 
 		private void ReadCompleted( IAsyncResult iResult )
