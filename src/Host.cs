@@ -729,12 +729,11 @@ namespace IMMeDotNet
 			}
 
 			OutgoingUsbMessage request = new OutgoingUsbMessage( 0, 6, 2 );
-			byte c;
 			do
 			{
-				c = ++this.messageCounter;
+				++this.messageCounter;
 			}
-			while( c == 0 );
+			while( this.messageCounter == 0 );
 			request.Write( this.messageCounter );
 			request.Write( (byte)1 );
 			request.Write( message.Recipient.ID );
