@@ -63,7 +63,7 @@ namespace IMMeDotNet
 		}
 
 		public event FriendListEventHandler RequestFriendList;
-		protected virtual void OnRequestContactList( FriendListEventArgs e )
+		protected virtual void OnRequestFriendList( FriendListEventArgs e )
 		{
 			if( RequestFriendList != null )
 				RequestFriendList( this, e );
@@ -509,7 +509,7 @@ namespace IMMeDotNet
 						if( this.connectedContacts.TryGetValue( contactID, out contact ) )
 						{
 							FriendListEventArgs args = new FriendListEventArgs( contact );
-							this.OnRequestContactList( args );
+							this.OnRequestFriendList( args );
 
 							Dictionary<uint, Contact> friends;
 							if( !this.connectedContactContacts.TryGetValue( contactID, out friends ) )
