@@ -167,22 +167,22 @@ namespace IMMeDotNet
 			IntPtr deviceInfoSet = Win32.SetupDiGetClassDevs( ref hidClass, null, IntPtr.Zero, Win32.DIGCF.DIGCF_DEVICEINTERFACE | Win32.DIGCF.DIGCF_PRESENT );
 			try
 			{
-				Win32.SP_DEVICE_INTERFACE_DATA deviceInfoData = new Win32.SP_DEVICE_INTERFACE_DATA();
-				deviceInfoData.cbSize = Marshal.SizeOf( deviceInfoData );
+				Win32.SP_DEVICE_INTERFACE_DATA deviceInterfaceData = new Win32.SP_DEVICE_INTERFACE_DATA();
+				deviceInterfaceData.cbSize = Marshal.SizeOf( deviceInterfaceData );
 
 				uint i = 0;
-				while( Win32.SetupDiEnumDeviceInterfaces( deviceInfoSet, IntPtr.Zero, ref hidClass, i++, ref deviceInfoData ) )
+				while( Win32.SetupDiEnumDeviceInterfaces( deviceInfoSet, IntPtr.Zero, ref hidClass, i++, ref deviceInterfaceData ) )
 				{
 					Win32.SP_DEVINFO_DATA devInfoDataDummy = new Win32.SP_DEVINFO_DATA();
 					devInfoDataDummy.cbSize = Marshal.SizeOf( devInfoDataDummy );
 
-					Win32.SP_DEVICE_INTERFACE_DETAIL_DATA deviceInterfaceData = new Win32.SP_DEVICE_INTERFACE_DETAIL_DATA();
-					deviceInterfaceData.cbSize = ( IntPtr.Size == 8 ) ? 8 : 4 + Marshal.SystemDefaultCharSize;
+					Win32.SP_DEVICE_INTERFACE_DETAIL_DATA deviceInterfaceDetailData = new Win32.SP_DEVICE_INTERFACE_DETAIL_DATA();
+					deviceInterfaceDetailData.cbSize = ( IntPtr.Size == 8 ) ? 8 : 4 + Marshal.SystemDefaultCharSize;
 					uint requiredSize;
-					if( Win32.SetupDiGetDeviceInterfaceDetail( deviceInfoSet, ref deviceInfoData, ref deviceInterfaceData, (uint)Marshal.SizeOf( deviceInterfaceData ), out requiredSize, ref devInfoDataDummy ) )
+					if( Win32.SetupDiGetDeviceInterfaceDetail( deviceInfoSet, ref deviceInterfaceData, ref deviceInterfaceDetailData, (uint)Marshal.SizeOf( deviceInterfaceDetailData ), out requiredSize, ref devInfoDataDummy ) )
 					{
-						if( deviceInterfaceData.DevicePath.ToLowerInvariant().Contains( lowerCaseMatch ) )
-							return deviceInterfaceData.DevicePath;
+						if( deviceInterfaceDetailData.DevicePath.ToLowerInvariant().Contains( lowerCaseMatch ) )
+							return deviceInterfaceDetailData.DevicePath;
 					}
 				}
 			}
