@@ -670,10 +670,10 @@ namespace IMMeDotNet
 						uint friendID = message.ReadByte();
 
 						Contact contact;
-						KeyValuePair<Contact, Contact> s;
+						KeyValuePair<Contact, Contact> discussion;
 						lock( this.outbox )
 						{
-							if( this.connectedContacts.TryGetValue( contactID, out contact ) && this.messageToContactMap.TryGetValue( textID, out s ) )
+							if( this.connectedContacts.TryGetValue( contactID, out contact ) && this.messageToContactMap.TryGetValue( textID, out discussion ) )
 							{
 								this.messageToContactMap.Remove( textID );
 
@@ -685,7 +685,7 @@ namespace IMMeDotNet
 								response.Write( Error.OK );
 								this.Write( response );
 
-								this.OnDiscussionEnded( new FriendEventArgs( contact, s.Value ) );
+								this.OnDiscussionEnded( new FriendEventArgs( contact, discussion.Value ) );
 							}
 						}
 					}
