@@ -25,13 +25,19 @@ def checksum(part, count, data):
     return (len(data) + 3 + part + count + sum(data)) & 0xFF
 
 
+def write_reports(master, data):
+    with write_lock:
+        for b in data:
+            os.write(master, bytes([0, b]))
+
+
 def send(master, message):
     chunks = [message[i:i + PACKET_DATA_LENGTH] for i in range(0, len(message), PACKET_DATA_LENGTH)]
-    with write_lock:
-        for part, data in enumerate(chunks, 1):
-            packet = bytes([part, len(chunks)]) + data + bytes([checksum(part, len(chunks), data)])
-            for b in bytes([0xFA, 0xFB, len(packet)]) + packet:
-                os.write(master, bytes([0, b]))
+    frames = b""
+    for part, data in enumerate(chunks, 1):
+        packet = bytes([part, len(chunks)]) + data + bytes([checksum(part, len(chunks), data)])
+        frames += bytes([0xFA, 0xFB, len(packet)]) + packet
+    write_reports(master, frames)
 
 
 def text(s):
@@ -73,9 +79,7 @@ def command(master, line):
         friend = words[2]
         request(master, 8, 2, words, user_id + uint(last_text.get((user, friend), 0)) + uint(ids.get(friend, 0)))
     elif verb == "raw":
-        with write_lock:
-            for b in bytes.fromhex(line.split(None, 1)[1]):
-                os.write(master, bytes([0, b]))
+        write_reports(master, bytes.fromhex(line.split(None, 1)[1]))
     else:
         print("unknown command " + verb, flush=True)
 
